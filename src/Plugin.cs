@@ -54,7 +54,7 @@ namespace CursedRingPrototype
         {
             RingWearEffects.ClearAll();
             // Only patches made under this Harmony id are removed.
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
         }
 
         private static void BuildPrefabs()
