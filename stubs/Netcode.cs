@@ -75,7 +75,7 @@ namespace Unity.Netcode
             OwnerClientId = NetworkManager.ServerClientId;
             IsSpawned = true;
             m.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
-            foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
+            foreach (NetworkBehaviour b in Behaviours()) b.OnNetworkSpawn();
         }
 
         public void ChangeOwnership(ulong newOwnerClientId) { Server(); OwnerClientId = newOwnerClientId; }
@@ -83,13 +83,16 @@ namespace Unity.Netcode
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned) return;
-            foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
+            foreach (NetworkBehaviour b in Behaviours()) b.OnNetworkDespawn();
             IsSpawned = false;
             NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
             if (destroy) Destroy(gameObject);
         }
 
         private void OnDestroy() { Despawn(false); }
+
+        /// <summary>The behaviours below this object that no nearer network object claims.</summary>
+        private NetworkBehaviour[] Behaviours() { return GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.NetworkObject == this).ToArray(); }
     }
 
     public class NetworkBehaviour : MonoBehaviour

@@ -31,7 +31,7 @@ namespace UnityEngine
         {
             if (!Alive(obj)) return;
             if (t > 0f) { pending.Add((obj, Time.time + t)); return; }
-            if (obj is GameObject go) go.DestroyTree();
+            if (obj is GameObject go) { if (!go.dying) go.DestroyTree(); }
             else if (obj is Component c) { c.gameObject.components.Remove(c); c.Destroyed(); }
             else obj.destroyed = true;
         }
@@ -105,6 +105,7 @@ namespace UnityEngine
     {
         [NonSerialized] internal static readonly List<GameObject> all = new List<GameObject>();
         [NonSerialized] internal readonly List<Component> components = new List<Component>();
+        [NonSerialized] internal bool dying;
         public int layer;
         public string tag = "Untagged";
         public bool activeSelf { get; internal set; } = true;
@@ -143,12 +144,16 @@ namespace UnityEngine
             foreach (Component c in transform.Tree(true).SelectMany(t => t.gameObject.components).ToArray()) c.Refresh();
         }
 
+        /// <summary>Every script hears OnDisable and OnDestroy while the hierarchy is still whole.</summary>
         internal void DestroyTree()
         {
-            foreach (Transform t in transform.Tree(true).Reverse().ToArray())
+            Transform[] tree = transform.Tree(true).Reverse().ToArray();
+            foreach (Transform t in tree) t.gameObject.dying = true;
+            foreach (Transform t in tree)
+                foreach (Component c in t.gameObject.components.ToArray()) if (!(c is Transform)) c.Destroyed();
+            foreach (Transform t in tree)
             {
-                foreach (Component c in t.gameObject.components.ToArray()) c.Destroyed();
-                t.gameObject.destroyed = true;
+                t.destroyed = t.gameObject.destroyed = true;
                 all.Remove(t.gameObject);
             }
             transform.SetParent(null, false);
@@ -213,10 +218,11 @@ namespace UnityEngine
 
         internal override void Destroyed()
         {
+            if (destroyed) return;
             if (onEnabled) { onEnabled = false; Send("OnDisable"); }
-            destroyed = true;
             live.Remove(this);
             if (awoken) Send("OnDestroy");
+            destroyed = true;
         }
 
         internal void Send(string message)
