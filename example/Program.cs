@@ -19,7 +19,7 @@ namespace CursedRingPrototype.Example
                 string[] words = line.Split('#')[0].Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0) continue;
                 try { Run(host, words); }
-                catch (FormatException) { Console.WriteLine("Ungueltige Zahl: " + line.Trim()); }
+                catch (Exception e) when (e is FormatException || e is OverflowException) { Console.WriteLine("Ungueltige Zahl: " + line.Trim()); }
                 catch (IndexOutOfRangeException) { Console.WriteLine("Zahl fehlt: " + line.Trim()); }
             }
         }

@@ -15,7 +15,7 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool destroyed;
         [NonSerialized] private string objectName;
-        [NonSerialized] internal static readonly List<(Object target, float at)> pending = new List<(Object, float)>();
+        internal static readonly List<(Object target, float at)> pending = new List<(Object, float)>();
 
         public virtual string name { get { return objectName; } set { objectName = value; } }
 
@@ -103,7 +103,7 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        [NonSerialized] internal static readonly List<GameObject> all = new List<GameObject>();
+        internal static readonly List<GameObject> all = new List<GameObject>();
         [NonSerialized] internal readonly List<Component> components = new List<Component>();
         [NonSerialized] internal bool dying;
         public int layer;
@@ -203,8 +203,8 @@ namespace UnityEngine
     /// </summary>
     public class MonoBehaviour : Behaviour
     {
-        [NonSerialized] internal static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
-        [NonSerialized] private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        internal static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
+        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         [NonSerialized] private bool awoken, onEnabled;
         [NonSerialized] internal bool started;
 
