@@ -16,21 +16,18 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         /// <summary>The plug-in's assembly file; its folder holds the plug-in's own files.</summary>
         public string Location { get; internal set; }
     }
@@ -44,7 +41,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", meta.GUID + ".cfg"));
         }
@@ -56,7 +53,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
     }
 
     /// <summary>Reads "[Section]" and "Key = value" lines; '#' starts a comment. Nothing is written back.</summary>
@@ -80,7 +76,7 @@ namespace BepInEx.Configuration
         /// <summary>A value that is missing or does not parse as T gives the default.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Value = defaultValue, DefaultValue = defaultValue };
+            var entry = new ConfigEntry<T> { Value = defaultValue };
             if (values.TryGetValue(section + "." + key, out string text))
             {
                 try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
@@ -100,7 +96,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
-        public void LogError(object data) { Log("Error", data); }
         private void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data); }
     }
 }

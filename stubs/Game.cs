@@ -129,8 +129,8 @@ public class EnemyAI : NetworkBehaviour
     public NavMeshAgent agent;
     public NetworkObject thisNetworkObject;
     public NavMeshPath path1;
-    public int agentMask, enemyHP = 3, currentOwnershipOnThisClient = -1, stunnedIndefinitely, thisEnemyIndex;
-    public bool removedPowerLevel, ventAnimationFinished, movingTowardsTargetPlayer, moveTowardsDestination = true;
+    public int agentMask, enemyHP, currentOwnershipOnThisClient, stunnedIndefinitely, thisEnemyIndex;
+    public bool removedPowerLevel, ventAnimationFinished, movingTowardsTargetPlayer, moveTowardsDestination;
     public bool isOutside, inSpecialAnimation, isEnemyDead;
     public float exitVentAnimationTime, stunNormalizedTimer, postStunInvincibilityTimer, timeSinceSpawn, mostOptimalDistance;
     public EnemyBehaviourState[] enemyBehaviourStates;
