@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using HarmonyLib;
@@ -13,15 +11,6 @@ namespace CursedRingPrototype.Tests
     public sealed class HostRuleTests : HostTest
     {
         private static RingPacket Toggle(CursedRingItem ring, int slot) { return new RingPacket { Kind = RingMessage.Toggle, Ring = ring.NetworkObjectId, Slot = slot }; }
-
-        private static string Console(Action action)
-        {
-            TextWriter console = System.Console.Out;
-            var log = new StringWriter();
-            System.Console.SetOut(log);
-            try { action(); } finally { System.Console.SetOut(console); }
-            return log.ToString();
-        }
 
         [Fact]
         public void Requests_CountOnlyFromTheRingsOwnerForTheHoldersSlot()
@@ -67,7 +56,7 @@ namespace CursedRingPrototype.Tests
             Start();
             CursedRingItem ring = Wear();
             var damage = new RingPacket { Kind = RingMessage.Damage, Ring = ring.NetworkObjectId, Slot = 0, Generation = 1, Sequence = 1000, Amount = 30 };
-            Assert.Contains("Ring-Nachricht verworfen", Console(() => FromClient(1, new byte[] { 2 })));
+            Assert.Contains("Ring-Nachricht verworfen", Logged(() => FromClient(1, new byte[] { 2 })));
             FromClient(1, damage);
             Assert.Equal(100, Host.Player.health);
             FromClient(0, damage);
@@ -157,7 +146,7 @@ namespace CursedRingPrototype.Tests
             Host.Buy();
             Host.Grab();
             Host.Player.twoHanded = twoHanded;
-            string log = Console(() => Host.Wait(11f));
+            string log = Logged(() => Host.Wait(11f));
             Assert.True(Heard("stolen"));
             Assert.NotNull(Host.Player.ItemSlots[1]);
             Assert.Equal(twoHanded, worn != null);

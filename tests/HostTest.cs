@@ -37,6 +37,16 @@ namespace CursedRingPrototype.Tests
             return (CursedRingItem)Host.Player.currentlyHeldObjectServer;
         }
 
+        /// <summary>What the plug-in logged to the console while the action ran.</summary>
+        protected static string Logged(Action action)
+        {
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { action(); } finally { Console.SetOut(console); }
+            return log.ToString();
+        }
+
         protected bool Heard(string cue) { return Output.ToString().Contains("Ton: " + cue); }
 
         /// <summary>A joined client's player in the given slot, holding a freshly bought ring that the client owns.</summary>

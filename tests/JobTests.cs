@@ -264,17 +264,18 @@ namespace CursedRingPrototype.Tests
             string folder = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "audio");
             byte[] warning = File.ReadAllBytes(Path.Combine(folder, "warning.wav"));
             File.WriteAllBytes(Path.Combine(folder, "warning.wav"), new byte[] { 1, 2, 3 });
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
+            string log;
             try
             {
-                Start();
-                Wear();
-                Host.Wait(3.5f);
+                log = Logged(() =>
+                {
+                    Start();
+                    Wear();
+                    Host.Wait(3.5f);
+                });
             }
-            finally { File.WriteAllBytes(Path.Combine(folder, "warning.wav"), warning); Console.SetOut(console); }
-            Assert.Contains("Gollum-Ton nicht geladen: warning", log.ToString());
+            finally { File.WriteAllBytes(Path.Combine(folder, "warning.wav"), warning); }
+            Assert.Contains("Gollum-Ton nicht geladen: warning", log);
             Assert.True(Heard("pounce"));
         }
     }
