@@ -24,17 +24,19 @@ namespace CursedRingPrototype.Example
         private readonly Dictionary<AudioSource, int> heard = new Dictionary<AudioSource, int>();
         private readonly Dictionary<GollumActor, RingEncounterState> phases = new Dictionary<GollumActor, RingEncounterState>();
         private int lastHealth, hitId;
+        private ulong hostObjectId;
         public NetworkManager Network { get; }
         public StartOfRound Round { get; }
         public PlayerControllerB Player { get; }
         public EnemyAI Enemy { get; }
 
-        public GameHost(TextWriter output)
+        /// <summary>As a client (another local client id), the host's player stands in slot 0 and this peer's in the slot of its id.</summary>
+        public GameHost(TextWriter output, ulong localClientId = NetworkManager.ServerClientId)
         {
             this.output = output;
             Chainloader.Load(typeof(Plugin));
             Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-            Network.StartHost();
+            if (localClientId == NetworkManager.ServerClientId) Network.StartHost(); else Network.StartClient(localClientId);
             var world = new GameObject("Runde");
             var ground = new GameObject("Boden") { layer = 8 };
             ground.transform.SetParent(world.transform);
@@ -45,7 +47,8 @@ namespace CursedRingPrototype.Example
             Round.middleOfShipNode = new GameObject("Schiffsmitte").transform;
             world.AddComponent<RoundManager>();
             world.AddComponent<TimeOfDay>();
-            Player = AddPlayer(0, NetworkManager.ServerClientId, new Vector3(0f, 0f, 1f));
+            if (localClientId != NetworkManager.ServerClientId) AddPlayer(0, NetworkManager.ServerClientId, new Vector3(-2f, 0f, 1f));
+            Player = AddPlayer((int)localClientId, localClientId, new Vector3(0f, 0f, 1f));
             Round.localPlayerController = Player;
             world.AddComponent<GameNetworkManager>().localPlayerController = Player;
             var enemyObject = new GameObject("Feind") { layer = 19 };
@@ -54,7 +57,7 @@ namespace CursedRingPrototype.Example
             Enemy = enemyObject.AddComponent<EnemyAI>();
             Enemy.isOutside = true;
             Enemy.eye = Child(enemyObject.transform, "Auge", new Vector3(0f, 1.5f, 0f));
-            enemyObject.GetComponent<NetworkObject>().Spawn();
+            Spawn(enemyObject, NetworkManager.ServerClientId);
             lastHealth = Player.health;
             foreach (var pair in Network.SpawnManager.SpawnedObjects) spawned[pair.Key] = pair.Value.name;
         }
@@ -71,10 +74,18 @@ namespace CursedRingPrototype.Example
             player.gameplayCamera = Child(body.transform, "Kamera", new Vector3(0f, 1.6f, 0f)).gameObject.AddComponent<Camera>();
             player.serverItemHolder = Child(body.transform, "Hand", new Vector3(0.2f, 1.2f, 0.3f));
             Child(body.transform, "Koerper", new Vector3(0f, 0.9f, 0f)).gameObject.AddComponent<MeshRenderer>();
-            body.GetComponent<NetworkObject>().Spawn();
-            if (clientId != NetworkManager.ServerClientId) body.GetComponent<NetworkObject>().ChangeOwnership(clientId);
+            Spawn(body, clientId);
             Round.allPlayerScripts = (Round.allPlayerScripts ?? new PlayerControllerB[0]).Append(player).ToArray();
             return player;
+        }
+
+        /// <summary>Spawns the object for its owner; on a client this plays the host's spawn, with the next id.</summary>
+        public NetworkObject Spawn(GameObject obj, ulong owner)
+        {
+            var o = obj.GetComponent<NetworkObject>();
+            if (!Network.IsServer) o.SpawnFromServer(++hostObjectId, owner);
+            else { o.Spawn(); if (owner != NetworkManager.ServerClientId) o.ChangeOwnership(owner); }
+            return o;
         }
 
         private static Transform Child(Transform parent, string name, Vector3 local)

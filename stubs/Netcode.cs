@@ -1,7 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode): a small working replacement for one
-// host. Objects spawn with ids and owners, buffers really serialise what is written, and named
-// messages reach the registered handler. There is no transport: what the host sends to a remote
-// client is kept in CustomMessagingManager.Sent, and Deliver hands the host a client's message.
+// peer, started as the host or as a client. Objects spawn with ids and owners, buffers really
+// serialise what is written, and named messages reach the registered handler. There is no
+// transport: what this peer sends is kept in CustomMessagingManager.Sent, Deliver hands it another
+// peer's message, and a client plays the host's spawns with NetworkObject.SpawnFromServer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,6 +40,16 @@ namespace Unity.Netcode
             return true;
         }
 
+        /// <summary>Starts this peer as a client with the id that the host gave it.</summary>
+        public bool StartClient(ulong localClientId)
+        {
+            if (IsListening) return false;
+            IsListening = true;
+            LocalClientId = localClientId;
+            CustomMessagingManager = new CustomMessagingManager();
+            return true;
+        }
+
         /// <summary>Despawns and destroys every spawned object, as the session ends.</summary>
         public void Shutdown()
         {
@@ -70,9 +81,19 @@ namespace Unity.Netcode
         public void Spawn(bool destroyWithScene = false)
         {
             NetworkManager m = Server();
-            if (IsSpawned) return;
-            NetworkObjectId = ++m.lastObjectId;
-            OwnerClientId = NetworkManager.ServerClientId;
+            if (!IsSpawned) Spawned(m, ++m.lastObjectId, NetworkManager.ServerClientId);
+        }
+
+        /// <summary>On a client: plays the host's spawn of this object, with the id and owner the host gave it.</summary>
+        public void SpawnFromServer(ulong networkObjectId, ulong ownerClientId)
+        {
+            if (!IsSpawned) Spawned(NetworkManager.Singleton, networkObjectId, ownerClientId);
+        }
+
+        private void Spawned(NetworkManager m, ulong networkObjectId, ulong ownerClientId)
+        {
+            NetworkObjectId = networkObjectId;
+            OwnerClientId = ownerClientId;
             IsSpawned = true;
             m.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             foreach (NetworkBehaviour b in Behaviours()) b.OnNetworkSpawn();
@@ -80,6 +101,7 @@ namespace Unity.Netcode
 
         public void ChangeOwnership(ulong newOwnerClientId) { Server(); OwnerClientId = newOwnerClientId; }
 
+        /// <summary>On a client it plays the host's despawn of this object.</summary>
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned) return;
@@ -149,7 +171,7 @@ namespace Unity.Netcode
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
 
         private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
-        /// <summary>What the host sent to remote clients, oldest first.</summary>
+        /// <summary>What this peer sent, oldest first: a host's messages to remote clients, a client's to the server.</summary>
         public List<(ulong ClientId, string Name, byte[] Data)> Sent { get; } = new List<(ulong, string, byte[])>();
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) { handlers[name] = callback; }
@@ -160,7 +182,7 @@ namespace Unity.Netcode
             Sent.Add((clientId, messageName, messageStream.ToArray()));
         }
 
-        /// <summary>Hands the host a message that a client sent; unknown names are dropped.</summary>
+        /// <summary>Hands this peer a message that another peer sent; unknown names are dropped.</summary>
         public void Deliver(ulong senderClientId, string messageName, byte[] data)
         {
             if (handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler)) handler(senderClientId, new FastBufferReader(data, Allocator.Temp));

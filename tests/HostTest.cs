@@ -21,11 +21,11 @@ namespace CursedRingPrototype.Tests
         protected GameHost Host;
 
         /// <summary>Runs the first frame too, in which RingNet registers and the free ring arrives.</summary>
-        protected void Start(string config = null)
+        protected void Start(string config = null, ulong localClientId = NetworkManager.ServerClientId)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
             File.WriteAllText(ConfigPath, config ?? "");
-            Host = new GameHost(Output);
+            Host = new GameHost(Output, localClientId);
             Host.Wait(GameHost.FrameTime);
         }
 

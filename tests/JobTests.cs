@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using CursedRingPrototype.Example;
+using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
@@ -256,6 +259,67 @@ namespace CursedRingPrototype.Tests
             Host.Network.CustomMessagingManager.Sent.Clear();
             FromClient(1, new RingPacket { Kind = RingMessage.Sync, Slot = 1 });
             Assert.Equal(RingMessage.Snapshot, Assert.Single(SentTo(1)).Kind);
+        }
+
+        [Fact]
+        public void Client_SendsRequestsAndFollowsTheHostsSnapshotsCommandsAndCues()
+        {
+            Start(localClientId: 1);
+            T Spawn<T>(GameObject prefab, ulong owner) => Host.Spawn(UnityEngine.Object.Instantiate(prefab, Vector3.zero, Quaternion.identity), owner).GetComponent<T>();
+            RingPacket sync = Assert.Single(SentTo(NetworkManager.ServerClientId));
+            Assert.Equal((RingMessage.Sync, 1), (sync.Kind, sync.Slot));
+            Host.Wait(1f);
+            Assert.Empty(Host.Rings);
+            CursedRingItem mine = Spawn<CursedRingItem>(Plugin.RingPrefab, 1);
+            Host.Grab();
+            Host.Use();
+            Host.Wait(0.1f);
+            RingPacket toggle = SentTo(NetworkManager.ServerClientId).Last();
+            Assert.Equal((RingMessage.Toggle, mine.NetworkObjectId, 1), (toggle.Kind, toggle.Ring, toggle.Slot));
+            Assert.False(mine.Wearing);
+
+            PlayerControllerB hostPlayer = Host.Round.allPlayerScripts[0];
+            Renderer body = hostPlayer.transform.Find("Koerper").GetComponent<MeshRenderer>();
+            CursedRingItem theirs = Spawn<CursedRingItem>(Plugin.RingPrefab, 0);
+            theirs.playerHeldBy = hostPlayer; theirs.isHeld = true;
+            GollumActor creature = Spawn<GollumActor>(Plugin.CreaturePrefab, 0);
+            var snapshot = new RingPacket { Kind = RingMessage.Snapshot, Ring = theirs.NetworkObjectId, Creature = creature.NetworkObjectId, Slot = 0, Generation = 1,
+                Sequence = 1, State = (int)RingEncounterState.Stalking, Wearing = true, Position = new Vector3(4f, 0f, 4f), Rotation = Quaternion.identity };
+            FromClient(0, snapshot);
+            Host.Wait(0.1f);
+            Assert.True(theirs.Wearing && !body.enabled);
+            Assert.NotNull(hostPlayer.serverItemHolder.Find("DerEineRing_Angezogen"));
+            Assert.Equal((theirs.NetworkObjectId, 1, 0, RingEncounterState.Stalking), (creature.RingId, creature.Generation, creature.WearerSlot, creature.Phase));
+            Assert.True(Vector3.Distance(creature.transform.position, snapshot.Position) < 0.001f);
+            snapshot.Sequence = 2; snapshot.Wearing = false; snapshot.State = (int)RingEncounterState.Leaping; snapshot.Position = new Vector3(6f, 0f, 4f);
+            FromClient(0, snapshot);
+            Host.Wait(GameHost.FrameTime);
+            Assert.True(creature.transform.position.x > 4.1f && creature.transform.position.x < 5.9f);
+            Assert.Equal(RingEncounterState.Leaping, creature.Phase);
+            Assert.True(body.enabled);
+
+            FromClient(0, new RingPacket { Kind = RingMessage.Snapshot, Ring = mine.NetworkObjectId, Slot = 1, Generation = 2, Sequence = 1, Wearing = true });
+            var command = new RingPacket { Kind = RingMessage.Damage, Ring = mine.NetworkObjectId, Slot = 1, Generation = 2, Sequence = 1, Amount = 30 };
+            FromClient(2, command);
+            Assert.Equal(100, Host.Player.health);
+            FromClient(0, command);
+            Assert.Equal(70, Host.Player.health);
+            command.Kind = RingMessage.Drain;
+            FromClient(0, command);
+            Assert.Equal(60, Host.Player.health);
+            command.Kind = RingMessage.Drop;
+            FromClient(2, command);
+            Assert.Same(mine, Host.Player.currentlyHeldObjectServer);
+            FromClient(0, command);
+            Assert.Null(Host.Player.currentlyHeldObjectServer);
+            FromClient(0, new RingPacket { Kind = RingMessage.Cue, Ring = mine.NetworkObjectId, Amount = 4 });
+            Host.Wait(GameHost.FrameTime);
+            Assert.True(Heard("hit"));
+
+            creature.KillEnemy();
+            RingPacket defeat = SentTo(NetworkManager.ServerClientId).Last();
+            Assert.Equal((RingMessage.Defeat, theirs.NetworkObjectId, creature.NetworkObjectId, 1, 1), (defeat.Kind, defeat.Ring, defeat.Creature, defeat.Generation, defeat.Slot));
+            Assert.False(creature.isEnemyDead);
         }
 
         [Fact]
