@@ -13,6 +13,9 @@ namespace CursedRingPrototype.Example
         {
             var host = new GameHost(Console.Out);
             Console.WriteLine("Runde bereit. Befehle: wait S, grab, slot N, use, left, right, jump, move X Z, hit N, stun S, look, shop, buy, leave, status");
+            // As in the game, a frame runs before the first input: RingNet joins the session and
+            // the free ring arrives.
+            host.Wait(GameHost.FrameTime);
             string line;
             while ((line = Console.ReadLine()) != null)
             {

@@ -356,8 +356,9 @@ namespace CursedRingPrototype
                     if (leaving || encounters.Values.Count(x => x.Wearing) >= MaximumSimultaneousWearers
                         || SlotAlreadyWearing(p.Slot)) return;
                     // Every wear takes a fresh generation, so packets from an earlier wear are
-                    // rejected on clients.
-                    e.Slot = p.Slot; e.Wearing = true; e.RemoveAt = 0; e.Generation = ++generationSerial;
+                    // rejected on clients. The earlier wear's creature goes now, with its pending
+                    // removal, so it can't outlast a wear that ends before the next spawn.
+                    e.Slot = p.Slot; e.Wearing = true; RemoveActor(e); e.RemoveAt = 0; e.Generation = ++generationSerial;
                     Commands(e, e.Policy.BeginWear((ulong)e.Slot, epoch, Time.time, true));
                 }
                 else { Commands(e, e.Policy.Relinquish((ulong)e.Slot, epoch, Time.time, true, false)); e.Wearing = false; }

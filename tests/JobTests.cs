@@ -28,6 +28,15 @@ namespace CursedRingPrototype.Tests
         }
 
         [Fact]
+        public void Start_CarriesOutCommandsTypedBeforeAnyWait()
+        {
+            TextReader keyboard = Console.In;
+            Console.SetIn(new StringReader("buy\ngrab\nuse\nwait 0.1\nstatus\n"));
+            try { Assert.Contains(" getragen", Logged(() => typeof(GameHost).Assembly.EntryPoint.Invoke(null, null))); }
+            finally { Console.SetIn(keyboard); }
+        }
+
+        [Fact]
         public void FreeRing_LiesInTheShipOncePerRound()
         {
             Start();
@@ -73,6 +82,13 @@ namespace CursedRingPrototype.Tests
             Host.Wait(0.1f);
             Assert.False(ring.Wearing);
             Assert.False(RingNet.IsWearingRing(Host.Player));
+            // On until the creature comes, off, then on and off again inside its last 2 s.
+            Host.Wait(0.4f);
+            Host.Use();
+            Host.Wait(3.1f);
+            GollumActor creature = Host.Creature;
+            foreach (float wait in new[] { 0.5f, 0.5f, 1.1f }) { Host.Use(); Host.Wait(wait); }
+            Assert.True(creature == null);
         }
 
         [Fact]
@@ -176,6 +192,9 @@ namespace CursedRingPrototype.Tests
             Assert.Equal(RingEncounterState.Recovering, Host.Creature.Phase);
             Assert.True(Heard("hit"));
             Assert.True(ring.Wearing);
+            Host.Move(4f, 1f);
+            Host.Wait(3.4f);
+            Assert.Equal(RingEncounterState.Clinging, Host.Creature.Phase);
         }
 
         [Fact]
