@@ -77,7 +77,7 @@ namespace CursedRingPrototype.Tests
 
         public void Dispose()
         {
-            File.Delete(ConfigPath);
+            if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
             foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>())
                 if (t.parent == null) UnityEngine.Object.Destroy(t.gameObject);
         }
