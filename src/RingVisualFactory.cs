@@ -483,9 +483,9 @@ namespace CursedRingPrototype
                     // The upper lid sweeps phase 0 to π and the lower π to 2π, so together they
                     // run once round the eye edge.
                     float phase = (u + (top ? 0f : 1f)) * Mathf.PI;
-                    float angle = Mathf.Cos(phase), sine = Mathf.Sin(phase);
+                    float cosine = Mathf.Cos(phase), sine = Mathf.Sin(phase);
                     Vector3 e = EyeEdge(phase, side);
-                    float opening = cx + angle * 0.056f, bulge = cy + sine * (top ? 0.045f : 0.043f) - side * angle * 0.003f;
+                    float opening = cx + cosine * 0.056f, bulge = cy + sine * (top ? 0.045f : 0.043f) - side * cosine * 0.003f;
                     float x = Mathf.Lerp(e.x, opening, v), y = Mathf.Lerp(e.y, bulge, v);
                     float dx = opening - e.x, dy = bulge - e.y, h = 0.010f;
                     // Slopes are finite differences over h = 0.010 of the span. Dividing by h
@@ -517,7 +517,7 @@ namespace CursedRingPrototype
                 Vector3 edge = MouthEdge(angle);
                 float outerX = ca * 0.077f;
                 float outerY = -0.105f + sa * (sa > 0f ? 0.025f : 0.031f) + 0.0015f * ca - 0.004f * ca * ca;
-                float p = Mathf.Lerp(edge.x, outerX, v), ga = Mathf.Lerp(edge.y, outerY, v);
+                float x = Mathf.Lerp(edge.x, outerX, v), y = Mathf.Lerp(edge.y, outerY, v);
                 float dx = outerX - edge.x, dy = outerY - edge.y;
                 // The lips use the same tangent matching as the eyelids, so they join the mouth
                 // edge and the face without a crease.
@@ -530,7 +530,7 @@ namespace CursedRingPrototype
                 float lipThickness = sa > 0f ? 0.0015f : 0.0025f;
                 float z = Hermite(FaceDepth(edge.x, edge.y) + 0.0015f, FaceDepth(outerX, outerY),
                                   innerSlope, outerSlope, v) + rolled * rolled * lipThickness;
-                return new Vector3(p, ga, z);
+                return new Vector3(x, y, z);
             }, false, "thin-asymmetric-lips-and-mouth-folds");
             FaceUV(folds);
             Render("mouthFolds", head, folds, faceSkin);
