@@ -97,14 +97,14 @@ namespace CursedRingPrototype
             item.positionOffset = new Vector3(0.04f, 0.03f, 0.08f);
             item.rotationOffset = new Vector3(0f, 0f, 0f);
             item.verticalOffset = 0.06f;
-            var scan = RingPrefab.AddComponent<CursedRingItem>();
-            scan.itemProperties = item;
-            scan.grabbable = true;
-            scan.grabbableToEnemies = true;
-            scan.propBody = rb;
-            scan.propColliders = new Collider[] { col };
-            scan.mainObjectRenderer = model.GetComponentInChildren<MeshRenderer>();
-            scan.originalScale = Vector3.one;
+            var ringItem = RingPrefab.AddComponent<CursedRingItem>();
+            ringItem.itemProperties = item;
+            ringItem.grabbable = true;
+            ringItem.grabbableToEnemies = true;
+            ringItem.propBody = rb;
+            ringItem.propColliders = new Collider[] { col };
+            ringItem.mainObjectRenderer = model.GetComponentInChildren<MeshRenderer>();
+            ringItem.originalScale = Vector3.one;
 
             var node = new GameObject("ScanNode") { layer = 22 };
             node.transform.SetParent(RingPrefab.transform, false);
@@ -186,13 +186,13 @@ namespace CursedRingPrototype
         internal static void Play(int cue, Vector3 position)
         {
             if (cue < 0 || cue >= clips.Length || clips[cue] == null) return;
-            var game = new GameObject("GollumStimme") { transform = { position = position } };
-            var source = game.AddComponent<AudioSource>();
+            var voice = new GameObject("GollumStimme") { transform = { position = position } };
+            var source = voice.AddComponent<AudioSource>();
             source.spatialBlend = 1f; source.minDistance = 2f; source.maxDistance = 24f;
             source.volume = 0.8f; source.playOnAwake = false;
             source.PlayOneShot(clips[cue]);
             // The temporary object outlives the clip by 0.25 s so playback is not cut off.
-            UnityEngine.Object.Destroy(game, clips[cue].length + 0.25f);
+            UnityEngine.Object.Destroy(voice, clips[cue].length + 0.25f);
         }
 
         private static AudioClip ReadWave(string path)
