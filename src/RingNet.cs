@@ -411,7 +411,7 @@ namespace CursedRingPrototype
                     // Intern, and otherwise sent to the holder's client.
                     e.PendingTake = true; e.TakeUntil = Time.time + 2.0f; e.Wearing = false; Cue(e, CueTake);
                     PlayerControllerB holder = Player(e.Slot);
-                    if (holder != null) { if (Intern(holder) != null) DropNpc(holder, e.Ring); else { var p = Packet(e, RingMessage.Drop); Send(holder.actualClientId, p); } }
+                    if (holder != null) { if (Intern(holder) != null) DropNpc(holder, e.Ring); else Send(holder.actualClientId, Packet(e, RingMessage.Drop)); }
                     break;
                 // The actor is removed 2 s later by the Update loop.
                 case RingEncounterCommandKind.Despawn: e.RemoveAt = Time.time + 2.0f; break;
