@@ -290,9 +290,12 @@ namespace CursedRingPrototype
                     if (Physics.Raycast(transform.position + step + Vector3.up * 0.5f, Vector3.down, out RaycastHit ground,
                         walkableRayDistance, WorldMask, QueryTriggerInteraction.Ignore) && ground.normal.y >= 0.55f &&
                         Mathf.Abs(ground.point.y-transform.position.y) <= allowedFloorStep)
+                    {
                         // A floor within 0.001 counts as level. Stepping down that last sliver would
                         // cut each step short at the surface until the creature stood still.
-                        MoveSafely(new Vector3(step.x, Mathf.Abs(ground.point.y-transform.position.y) < 0.001f ? 0f : Mathf.Clamp(ground.point.y-transform.position.y,-0.1f,0.1f), step.z), wearer);
+                        float rise = ground.point.y-transform.position.y;
+                        MoveSafely(new Vector3(step.x, Mathf.Abs(rise) < 0.001f ? 0f : Mathf.Clamp(rise,-0.1f,0.1f), step.z), wearer);
+                    }
                     Face(to,dt,10f);
                 }
                 ApplyGravity(dt);
